@@ -220,7 +220,12 @@ namespace hyper {
                 addRow("IsAuthenticated",r.IsAuthenticated);
                 addRow("IsLocal",Convert.ToString(r.IsLocal));
                 addRow("IsSecureConnection",Convert.ToString(r.IsSecureConnection));
-                addRow("LogonUserIdentity",r.LogonUserIdentity);
+                try {
+                    addRow("LogonUserIdentity",r.LogonUserIdentity);
+                }
+                catch (NotImplementedException ex) {
+                    addRow("LogonUserIdentity",ex.Message);
+                }
                 addRow("Path",r.Path);
                 addRow("PathInfo",r.PathInfo);
                 addRow("PhysicalApplicationPath",r.PhysicalApplicationPath);
