@@ -60,12 +60,21 @@ show() {
     done
 }
 
+remote() { # show/ asked by a remote client: straight to the FastCGI server, as nginx hands such a request on
+    local path=/hyper/server/debug/show/
+    env -i SCRIPT_NAME=$path SCRIPT_FILENAME="$root/src$path" REMOTE_ADDR=198.51.100.7 \
+        cgi-fcgi -bind -connect 127.0.0.1:$FASTCGI_PORT > "$body" &&
+        grep -q '^Status: 403' "$body" &&
+        grep -qF "Forbidden, 'hyper/server/debug/show/' answers local requests only" "$body"
+}
+
 check "status page" status /hyper/server/debug/
 check "status page, routes compare ignoring case" status /Hyper/SERVER/Debug/
 check "status page under the virtual directory /sub" status /sub/hyper/server/debug/
 check "unknown endpoint answers 404 with its text" unknown
 check "readme.txt answers the embedded text" readme
 check "show/ lists query, form, file, cookie and header" show
+check "show/ answers 403 to a remote client" remote
 [ $failed = 0 ] || cat "$tmp/serve.log"
 echo "$passed passed, $failed failed"
 [ $failed = 0 ]

@@ -12,8 +12,12 @@ namespace hyper {
             var app = urlCombine("/",request.ApplicationPath);
             if (routeMatch(url,urlCombine(app,"hyper/server/debug/")))
                 writeStatus(context.Response);
-            else if (routeMatch(url,urlCombine(app,"hyper/server/debug/show/")))
-                writeShow(context.Response,context.Request);
+            else if (routeMatch(url,urlCombine(app,"hyper/server/debug/show/"))) {
+                if (request.IsLocal)
+                    writeShow(context.Response,context.Request);
+                else
+                    writeError(context.Response,"Forbidden, 'hyper/server/debug/show/' answers local requests only",403);
+            }
             else if (routeMatch(url,urlCombine(app,"hyper/server/debug/readme.txt")))
                 writeReadme(context.Response);
             else
