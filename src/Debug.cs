@@ -111,8 +111,8 @@ namespace hyper {
             r.ContentType = "text/plain";
             try {
                 var executingAssembly = Assembly.GetExecutingAssembly();
-                var resourceStream = executingAssembly.GetManifestResourceStream("hyper.readme.txt");
-                resourceStream.CopyTo(r.OutputStream);
+                using (var resourceStream = executingAssembly.GetManifestResourceStream("hyper.readme.txt"))
+                    resourceStream.CopyTo(r.OutputStream);
             }
             catch (Exception ex) {
                 r.Write("Can not open resource: "+ex);
