@@ -190,7 +190,7 @@ namespace hyper {
                             break;
                         }
                     } while (!reader.EndOfStream);
-                };
+                }
                 addRow(name+" content",sb.ToString());
             }
             addRow("ServerVariables");
@@ -264,7 +264,7 @@ namespace hyper {
             }
             addRow("Time");
             addRow("DateTime.Now",Convert.ToString(DateTime.Now));
-            addRow("DateTime.UtcNow",Convert.ToString(DateTime.UtcNow.ToString("u",CultureInfo.InvariantCulture)));
+            addRow("DateTime.UtcNow",DateTime.UtcNow.ToString("u",CultureInfo.InvariantCulture));
             addRow("DateTime.UtcNow.Ticks",Convert.ToString(DateTime.UtcNow.Ticks));
         }
     }
